@@ -10,6 +10,7 @@ using System.Windows.Controls;
 using System;
 using System.Security.Cryptography;
 using SMARCUpdaterGui.Views;
+using SMARCInfo = SMARCUpdaterGui.Views.SMARCInfo;
 
 namespace SMARCUpdaterGui
 {

@@ -1,7 +1,6 @@
 using StingrayDeviceConfigGui.ViewModels;
 using StingrayDeviceConfigGui.Views;
 using StingrayDeviceConfigGui.Windows;
-using StingrayDeviceConfigGui.Dialogs;
 using System.Windows;
 using System.Windows.Input;
 using System;
@@ -31,8 +30,8 @@ namespace StingrayDeviceConfigGui
             OverrideErrors.InputGestures.Add(new KeyGesture(Key.C, ModifierKeys.Control | ModifierKeys.Shift));
             // This window and the advanced one each create their own manager and model with the
             // same target IDs, so switching windows starts from a fresh scan.
-            manager = new(TargetVID: 4, TargetPID: 2);
-            model = new StingrayDeviceModel(manager, showFirstTime: true);
+            manager = new(usbPortOffset: 4, switcherCardCount: 2);
+            model = new StingrayDeviceModel(manager, useFriendlyNames: true);
             DataContext = model;
 
             // overview is built after InitializeComponent because MainControl only exists once the

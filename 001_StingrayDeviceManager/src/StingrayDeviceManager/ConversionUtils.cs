@@ -2,12 +2,12 @@ using System;
 
 namespace StingrayDeviceManager;
 
-public class ConversionUtils
+public static class ConversionUtils
 {
     /// <summary>
     /// Only ZYNQ and SMARC have names; any other card type throws.
     /// </summary>
-    public static string GetFriendlyName(SwitcherCardType type) => type switch
+    public static string GetFriendlyName(this SwitcherCardType type) => type switch
     {
         SwitcherCardType.ZYNQ => "Surface FPGA",
         SwitcherCardType.SMARC => "Surface CPU",

@@ -1,5 +1,3 @@
-using QuantumHome.Common.Exceptions;
-
 namespace StingrayDeviceManager;
 
 public class EngineIncorrectUsbPortException : StingrayHardwareException

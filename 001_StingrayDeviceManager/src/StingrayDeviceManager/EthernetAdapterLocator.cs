@@ -166,12 +166,12 @@ public class EthernetAdapterLocator
                         RedirectStandardError = true,
                         WindowStyle = ProcessWindowStyle.Hidden
                     });
-                    if (process == null) throw new SerialDeviceCleanupException(-1, "Failed to start cleanup process");
+                    if (process == null) throw new NetworkDeviceCleanupException(-1, "Failed to start cleanup process");
                     process.WaitForExit();
                     if (process.ExitCode != 0)
                     {
                         var error = process.StandardError.ReadToEnd();
-                        throw new SerialDeviceCleanupException(process.ExitCode, error);
+                        throw new NetworkDeviceCleanupException(process.ExitCode, error);
                     }
                 }
             }

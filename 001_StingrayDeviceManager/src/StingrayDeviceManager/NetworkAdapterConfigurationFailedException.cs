@@ -1,5 +1,3 @@
-using QuantumHome.Common.Exceptions;
-
 namespace StingrayDeviceManager;
 
 /// <summary>
@@ -7,6 +5,16 @@ namespace StingrayDeviceManager;
 /// </summary>
 public class NetworkAdapterConfigurationFailedException : StingrayHardwareException
 {
-    public EthernetAdapter Adapter { get; }
+    public EthernetAdapter? Adapter { get; }
     public string Reason { get; }
+
+    public NetworkAdapterConfigurationFailedException(string reason, EthernetAdapter? adapter = null) : base(
+        "Network adapter setup failed",
+        "Disconnect and reconnect USB cables 5 and 6 at the back of the engine, then try again.\n" +
+        "Contact ZenbeNia support if the problem persists",
+        reason)
+    {
+        Reason = reason;
+        Adapter = adapter;
+    }
 }

@@ -1,5 +1,3 @@
-using QuantumHome.Common.Exceptions;
-
 namespace StingrayDeviceManager;
 
 public class NetworkAdapterNotFoundException : StingrayHardwareException
@@ -65,7 +63,7 @@ public class NetworkAdapterNotFoundException : StingrayHardwareException
         // exception itself is being built.
         var m = missingEthernetCards[0] switch
         {
-            SwitcherCardType.Zynq => 5,
+            SwitcherCardType.ZYNQ => 5,
             SwitcherCardType.SMARC => 6,
             _ => throw new NotImplementedException()
         };

@@ -205,7 +205,7 @@ public class StingrayDeviceManager : IStingrayDeviceModel
     {
         SwitcherCard { SwitcherType: SwitcherCardType.ZYNQ } => NetworkAdapterType.ZYNQ,
         SwitcherCard { SwitcherType: SwitcherCardType.SMARC } => NetworkAdapterType.SMARC,
-        Engine => NetworkAdapterType.Engine,
+        Engine _ => NetworkAdapterType.Engine,
         _ => null
     };
     

@@ -47,7 +47,7 @@ public class SshUpdater : IUpdater
     public SshUpdater(EngineLocation slot, SurfaceLocation surface)
     {
         var (port1, port2) = SurfaceAddress.GetIpAddressForSurface(surface);
-        var ip = slot == EngineLocation.Port ? port1 : port2;
+        var ip = slot == EngineLocation.A ? port1 : port2;
 
         // Logs in as root with "none" authentication, so no password or key is ever sent.
         _connectionInfo = new ConnectionInfo(ip.ToString(), @"root", new NoneAuthenticationMethod(@"root"));
@@ -159,7 +159,7 @@ public class SshUpdater : IUpdater
         // pending.
         BootMode? next = !string.IsNullOrEmpty(match.Groups[2].Value.Trim()) ? BootConfig.GetBootModeFromGrubString(match.Groups[2].Value) : null;
 
-        return new BootConfig(isRecovery ? BootMode.RecoveryUpdate : BootMode.MCFUpdater, boot, next);
+        return new BootConfig(isRecovery ? BootMode.Recovery : BootMode.Normal, boot, next);
     });
 
     /// <summary>

@@ -147,7 +147,7 @@ namespace StingrayDeviceConfigGui.ViewModels
                 // An unknown device or switcher type throws NotImplementedException. That is not a
                 // StingrayHardwareException, so it escapes Scan's catch, although its finally
                 // still runs.
-                var serialConfiguration = device switch
+                ISerialDeviceConfiguration serialConfiguration = device switch
                 {
                     SwitcherCard switcherCard => SwitcherCardConfiguration.FromDevice(switcherCard),
                     Engine engine => EngineConfiguration.FromDevice(engine),

@@ -283,8 +283,8 @@ namespace StingrayDeviceConfigGui.Views
 
         private Point GetSwitcherPortCoordinates(SwitcherCard card)
         {
-            // Every type other than SurfaceZynqSwitcher is drawn on the SMARC control.
-            var switcher = card.SwitcherType is SwitcherCardType.SurfaceZynqSwitcher ? _zynqSwitcher : _smarcSwitcher;
+            // Every type other than ZYNQ is drawn on the SMARC control.
+            var switcher = card.SwitcherType is SwitcherCardType.ZYNQ ? _zynqSwitcher : _smarcSwitcher;
             var border = card.Location is SwitcherCardLocation.A ? switcher._borderA : switcher._borderB;
             // The top centre of the switcher port, so the link ends on the port's upper edge.
             return border.TranslatePoint(new(border.ActualWidth / 2, 0), _canvas);

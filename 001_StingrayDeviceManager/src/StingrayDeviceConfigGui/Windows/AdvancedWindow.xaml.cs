@@ -1,6 +1,5 @@
 using StingrayDeviceConfigGui.ViewModels;
 using StingrayDeviceConfigGui.Views;
-using StingrayDeviceConfigGui.Dialogs;
 using System.Windows;
 using System.Windows.Input;
 using System;
@@ -24,9 +23,9 @@ namespace StingrayDeviceConfigGui.Windows
             // This adds to the same static gesture list used here, so the collection grows each
             // time a window is created.
             OverrideErrors.InputGestures.Add(new KeyGesture(Key.C, ModifierKeys.Control | ModifierKeys.Shift));
-            manager = new(TargetVID: 4, TargetPID: 2);
-            // showFirstTime is false here, unlike the simple window.
-            model = new StingrayDeviceModel(manager, showFirstTime: false);
+            manager = new(usbPortOffset: 4, switcherCardCount: 2);
+            // Friendly names are off here, unlike the simple window.
+            model = new StingrayDeviceModel(manager, useFriendlyNames: false);
             DataContext = model;
 
             InitializeComponent();
