@@ -20,8 +20,6 @@ public interface IUpdater
 
     Task<bool> IsReadOnly { get; }
 
-    Task<bool> RecoveryMode { get; }
-
     Task<bool> Connect();
 
     Task<bool> FetchCurrentAppInfo();
