@@ -47,6 +47,7 @@ public class StingrayDeviceManagerTests
         manager.Report(output);
         var report = Encoding.UTF8.GetString(output.ToArray());
         Assert.Contains("ZYNQ Switcher:\tSwitcherCard { SwitcherType = ZYNQ, Location = B, ComPort = COM3", report);
+        Assert.Contains("SMARC Switcher:\tSwitcherCard { SwitcherType = SMARC, Location = B, ComPort = COM4", report);
         Assert.Contains("Engine:\t\tEngine { ComPort = COM5", report);
         Assert.Contains("InterfaceIndex = 11, MacAddress = 00:04:C4:31:2C:9E", report);
         Assert.Contains("Location = B, Type = SMARC", report);

@@ -29,7 +29,7 @@ namespace StingrayDeviceConfigGui
             // window's model.
             OverrideErrors.InputGestures.Add(new KeyGesture(Key.C, ModifierKeys.Control | ModifierKeys.Shift));
             // This window and the advanced one each create their own manager and model with the
-            // same target IDs, so switching windows starts from a fresh scan.
+            // same settings, so switching windows starts from a fresh scan.
             manager = new(usbPortOffset: 4, switcherCardCount: 2);
             model = new StingrayDeviceModel(manager, useFriendlyNames: true);
             DataContext = model;
