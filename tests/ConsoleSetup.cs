@@ -33,7 +33,14 @@ public static class ConsoleSetup
         Directory.CreateDirectory(Path.GetDirectoryName(CleanupTool)!);
         File.Copy(Path.Combine(StubBin, "DeviceCleanupCmd.exe"), CleanupTool, true);
         Directory.SetCurrentDirectory(Helpers.TemporaryFolder());
+        Recable(devices);
+    }
 
+    /// <summary>
+    /// The console's devices now, keeping what was saved.
+    /// </summary>
+    public static void Recable(params JsonObject[] devices)
+    {
         var table = new JsonObject { ["Win32_PnPEntity"] = new JsonArray(), ["Win32_NetworkAdapter"] = new JsonArray(), ["Win32_NetworkAdapterConfiguration"] = new JsonArray() };
         foreach (var device in devices)
         {

@@ -96,6 +96,24 @@ public class StingrayDeviceManagerTests
         Assert.Contains("Slot=A", File.ReadAllLines(IniPath));
     }
 
+    [Fact]
+    public async Task Scan_AfterRecabling_ListsTheSavedConfigurationOfWhatChanged()
+    {
+        New(SlotA());
+        var manager = Manager();
+        await manager.Scan();
+        await manager.ConfigureAll();
+
+        Recable(SlotA(zynq: "ZYNQ B", smarc: "SMARC B").Skip(1).Prepend(Serial("COM6", "ZYNQ B", 2)).ToArray());
+        await manager.Scan();
+
+        var changed = manager.ChangedSerialDevices.Keys.ToList();
+        Assert.Equal(2, changed.Count);
+        Assert.Contains(new SwitcherCardConfiguration(SwitcherCardType.ZYNQ, SerialConfigurationType.Saved, ComPort: "COM3"), changed);
+        Assert.Contains(new EngineConfiguration(SerialConfigurationType.Saved, ComPort: "COM5", Slot: SwitcherCardLocation.A), changed);
+        Assert.Equal(2, manager.ChangedSwitcherCardAdapters.Count());
+    }
+
     public static TheoryData<string, Func<StingrayHardwareException, bool>> CablingFaults => new()
     {
         { "engine missing", ex => ex is EngineNotFoundException },

@@ -14,6 +14,7 @@ public static class Registry
 
 public enum RegistryValueKind
 {
+    String = 1,
     DWord = 4,
 }
 
@@ -74,7 +75,7 @@ public sealed class RegistryKey : IDisposable
         return value?.GetValueKind() == JsonValueKind.Number ? value.GetValue<int>() : value?.ToString();
     }
 
-    public void SetValue(string? name, object value) => SetValue(name, value, value is int ? RegistryValueKind.DWord : 0);
+    public void SetValue(string? name, object value) => SetValue(name, value, value is int ? RegistryValueKind.DWord : RegistryValueKind.String);
 
     public void SetValue(string? name, object value, RegistryValueKind valueKind)
     {
