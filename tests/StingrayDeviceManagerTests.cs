@@ -148,7 +148,7 @@ public class StingrayDeviceManagerTests
     }
 
     [Fact]
-    public async Task Configure_Fails_WithNoSlot_AndWhenTheCleanupToolFails()
+    public async Task Configure_Fails_WithNoSlot_AnAdapterGone_OrTheCleanupToolFailing()
     {
         New(SlotA(smarc: "SMARC B"));
         var manager = Manager();
@@ -156,6 +156,10 @@ public class StingrayDeviceManagerTests
 
         var noSlot = await Assert.ThrowsAsync<EngineLocationUnknownException>(() => manager.ConfigureSerial());
         Assert.IsType<SwitcherCardPortMismatchException>(noSlot.InnerException);
+
+        Recable(SlotA(smarc: "SMARC B").SkipLast(1).ToArray());
+        var adapterGone = await Assert.ThrowsAsync<NetworkAdapterConfigurationFailedException>(() => manager.ConfigureNetwork());
+        Assert.Contains("'InterfaceIndex' equal to '12'", adapterGone.Reason);
 
         File.WriteAllText(CleanupTool, "#!/bin/sh\necho \"cleanup of $1 failed\" >&2\nexit 3\n");
         var network = await Assert.ThrowsAsync<NetworkDeviceCleanupException>(() => manager.ConfigureNetwork());
