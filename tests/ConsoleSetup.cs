@@ -14,7 +14,7 @@ public static class ConsoleSetup
     public static readonly string ProgramData = Helpers.TemporaryFolder();
     public static readonly string CleanupTool = Path.Combine(ProgramData, "ZenbeNia", "bin", "DeviceCleanupCmd.exe");
     public static readonly string IniPath = Path.Combine("D:", "Quantum8", "Q8Serial.ini");
-    private static readonly string StubBin = Path.Combine(Helpers.RepositoryRoot, "stubs", "bin");
+    public static readonly string StubBin = Path.Combine(Helpers.RepositoryRoot, "stubs", "bin");
 
     static ConsoleSetup()
     {

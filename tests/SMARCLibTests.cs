@@ -61,6 +61,7 @@ public class SshUpdaterTests
         {
             ["sd-meter-bridge"] = new { version = "1.0.0-r0", flutter = "3.7.12" },
             ["smarc-manager"] = new { version = "2.0.0-r3", flutter = (string?)null },
+            ["sd-clock"] = new { version = "20240101", flutter = (string?)null },
         },
         grubenv = new { saved_entry = savedEntry, next_entry = "" },
         booted,
@@ -83,7 +84,7 @@ public class SshUpdaterTests
     public async Task Connect_ReadsVersionsAndModesFromTheDevice()
     {
         using var device = new SmarcDevice(Seed(), LeftSurfaceA);
-        var updater = Updater(("sd-meter-bridge", "1.1.0-r0"));
+        var updater = Updater(("sd-meter-bridge", "1.1.0-r0"), ("sd-clock", "1.4b-r0"));
 
         Assert.True(await updater.Connect());
         Assert.True(await updater.FetchCurrentAppInfo());
@@ -95,6 +96,8 @@ public class SshUpdaterTests
         Assert.Equal(new Version(2, 0, 0), apps["smarc-manager"].Current);
         Assert.Null(apps["smarc-manager"].CurrentFlutterVersion);
         Assert.Null(apps["sd-bank-switcher"].Current);
+        // Versions that do not read as major.minor count as 0.0, installed or available.
+        Assert.Equal((new Version(0, 0), new Version(0, 0)), (apps["sd-clock"].Current, apps["sd-clock"].Available));
         Assert.True(await updater.IsReadOnly);
         Assert.False(await updater.RecoveryMode);
         Assert.Equal(new BootConfig(BootMode.Normal, BootMode.Normal), await updater.GetBootConfig());
@@ -145,7 +148,9 @@ public class SshUpdaterTests
     public async Task ErrorPaths_NotConnected_ReadOnlyInstall_RestartedManager()
     {
         using var device = new SmarcDevice(Seed(restarts: 2), LeftSurfaceA);
-        var updater = Updater(("sd-meter-bridge", "1.1.0-r0"));
+        var folder = Helpers.TemporaryFolder();
+        var ipk = Helpers.BuildIpk(folder, "sd-meter-bridge", "1.1.0-r0", flutterVersion: "3.10.0");
+        var updater = new SshUpdater(EngineLocation.A, SurfaceLocation.Left, new LocalIPKRepository(folder));
         var reports = new List<IUpdateProgress>();
 
         Assert.False(await updater.FetchCurrentAppInfo());
@@ -156,6 +161,12 @@ public class SshUpdaterTests
         var app = updater.CurrentApplications.Single(app => app.Available != null);
         Assert.False(await updater.UpdateApplication([app], new SynchronousProgress(reports)));
         Assert.Contains("Read-only file system", Assert.IsType<InstallingProgress>(reports.Last()).LastError);
+
+        // A failed upload stops the update: the copy the last upload left in /tmp is not installed.
+        Assert.True(await updater.EnableWrite(true));
+        File.Delete(ipk);
+        Assert.False(await updater.UpdateApplication([app], new SynchronousProgress(reports)));
+        Assert.NotNull(Assert.IsType<UploadingProgress>(reports.Last()).LastError);
 
         Assert.False(await updater.FinishUpdate());
     }

@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Win32;
+using StingrayDeviceConfigGui.Models;
 using StingrayDeviceManager;
 using static Tests.ConsoleSetup;
 
@@ -56,7 +57,11 @@ public class StingrayDeviceManagerTests
     [Fact]
     public async Task Scan_NewConsole_ListsSerialDevicesAsDiscovered_AndAdaptersAsChanged()
     {
-        New(SlotA());
+        // The SMARC adapter has no link, so WMI reports no address arrays for it.
+        var devices = SlotA();
+        devices[4]["Win32_NetworkAdapterConfiguration"]!["IPAddress"] = null;
+        devices[4]["Win32_NetworkAdapterConfiguration"]!["IPSubnet"] = null;
+        New(devices);
         var manager = Manager();
 
         await manager.Scan();
@@ -67,6 +72,7 @@ public class StingrayDeviceManagerTests
             manager.ChangedSwitcherCardAdapters.Select(adapter => (adapter.InterfaceIndex, adapter.Type!.Value)).OrderBy(pair => pair.InterfaceIndex));
         Assert.Equal(SwitcherCardLocation.A, manager.EngineSlot);
         Assert.False(manager.ValidIniFile);
+        Assert.Null(manager.Adapters.Single(adapter => adapter.InterfaceIndex == 12).IpAddress);
     }
 
     [Fact]
@@ -83,8 +89,8 @@ public class StingrayDeviceManagerTests
         Assert.Empty(manager.ChangedSwitcherCardAdapters);
         Assert.True(manager.ValidIniFile);
         var adapters = Rows("Win32_NetworkAdapter").ToDictionary(row => (uint)row!["InterfaceIndex"]!);
-        Assert.Equal(("ZYNQs A", "00:04:C4:31:2C:9C"), ((string)adapters[11]!["NetConnectionID"]!, (string)adapters[11]!["MACAddress"]!));
-        Assert.Equal(("SMARCs A", "00:04:C4:31:2C:9D"), ((string)adapters[12]!["NetConnectionID"]!, (string)adapters[12]!["MACAddress"]!));
+        Assert.Equal(("ZYNQ A", "00:04:C4:31:2C:9C"), ((string)adapters[11]!["NetConnectionID"]!, (string)adapters[11]!["MACAddress"]!));
+        Assert.Equal(("SMARC A", "00:04:C4:31:2C:9D"), ((string)adapters[12]!["NetConnectionID"]!, (string)adapters[12]!["MACAddress"]!));
         var addresses = Rows("Win32_NetworkAdapterConfiguration").ToDictionary(row => (uint)row!["InterfaceIndex"]!, row => row!["IPAddress"]!.ToJsonString());
         Assert.Equal("[\"169.254.11.1\"]", addresses[11]);
         Assert.Equal("[\"169.254.12.1\"]", addresses[12]);
@@ -94,6 +100,41 @@ public class StingrayDeviceManagerTests
         Assert.Equal("COM5", Registry.LocalMachine.OpenSubKey(Constants.EngineRegistryKeyPath)!.GetValue(Constants.EngineComPortValueName));
         Assert.Equal(Convert.ToHexString(SHA1.HashData(File.ReadAllBytes(IniPath))), Registry.LocalMachine.OpenSubKey(Constants.RegistryKeyPath)!.GetValue(Constants.IniFileHashValueName));
         Assert.Contains("Slot=A", File.ReadAllLines(IniPath));
+    }
+
+    [Fact]
+    public async Task ConfigureAll_Finishes_WhenTheToolsPrintMoreThanAPipeHolds()
+    {
+        New(SlotA());
+        var manager = Manager();
+        await manager.Scan();
+        const string print = "printf %0200000d 0\n";
+        File.WriteAllText(CleanupTool, "#!/bin/sh\n" + print);
+        var bin = Helpers.TemporaryFolder();
+        var powershell = Path.Combine(bin, "powershell.exe");
+        File.WriteAllText(powershell, $"#!/bin/sh\n{print}exec \"{Path.Combine(StubBin, "powershell.exe")}\" \"$@\"\n");
+        File.SetUnixFileMode(powershell, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+        try
+        {
+            await manager.ConfigureAll().WaitAsync(TimeSpan.FromMinutes(1));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+
+        Assert.Equal("ZYNQ A", (string)Rows("Win32_NetworkAdapter").Single(row => (uint)row!["InterfaceIndex"]! == 11)!["NetConnectionID"]!);
+    }
+
+    [Fact]
+    public void ChangedSerialDeviceInfo_ShowsAnEngineSlotGoneAsNoSlot()
+    {
+        var change = new ChangedSerialDeviceInfo("Audio Engine", new EngineConfiguration(SerialConfigurationType.Saved, ComPort: "COM5", Slot: SwitcherCardLocation.A),
+            EngineConfiguration.FromDevice(new Engine("COM5", new UsbLocation(0, null, 1))));
+
+        Assert.Equal(("Slot A", "No Slot"), (change.ChangedFrom, change.ChangedTo));
     }
 
     [Fact]
@@ -120,6 +161,7 @@ public class StingrayDeviceManagerTests
         { "engine on the wrong port", ex => ex is EngineIncorrectUsbPortException { CurrentLocation.Port: 4, ExpectedLocation.Port: 1 } },
         { "SMARC card missing", ex => ex is SwitcherCardNotFoundException { ZynqPresent: true, SmarcPresent: false } },
         { "one card cabled twice", ex => ex is SwitcherCardDoubleConnectionException { DoubleConnectedCard.Location: SwitcherCardLocation.B, CorrectCard.Location: SwitcherCardLocation.A, MissingCardType: SwitcherCardType.SMARC } },
+        { "one card cabled twice, neither on its hub", ex => ex is SwitcherCardDoubleConnectionException { DoubleConnectedCard.Location: SwitcherCardLocation.A, CorrectCard: null, MissingCardType: SwitcherCardType.SMARC } },
         { "cards on different ports", ex => ex is SwitcherCardPortMismatchException { ZynqLocation: SwitcherCardLocation.A, SmarcLocation: SwitcherCardLocation.B } },
         { "card cables swapped", ex => ex is SwitcherCardIncorrectUsbPortException { Title: "The USB cables are swapped", ZynqUsbLocation.Hub: 3, SmarcLocation.Hub: 2 } },
         { "adapter missing", ex => ex is NetworkAdapterNotFoundException { MissingEthernetCardTypes: [SwitcherCardType.SMARC] } },
@@ -136,6 +178,7 @@ public class StingrayDeviceManagerTests
             case "engine on the wrong port": devices[2] = Serial("COM5", "Engine", null, 4); break;
             case "SMARC card missing": devices.RemoveAt(1); break;
             case "one card cabled twice": devices[1] = Serial("COM4", "ZYNQ B", 3); break;
+            case "one card cabled twice, neither on its hub": devices[0] = Serial("COM3", "ZYNQ A", 4); devices[1] = Serial("COM4", "ZYNQ B", 5); break;
             case "cards on different ports": devices[1] = Serial("COM4", "SMARC B", 3); break;
             case "card cables swapped": devices = SlotA(zynqHub: 3, smarcHub: 2).ToList(); break;
             case "adapter missing": devices.RemoveAt(4); break;

@@ -110,9 +110,9 @@ public class EthernetAdapterLocator
                 if (dhcpProp == null || ipAddressProp == null || subnetProp == null) continue;
 
                 // IPAddress and IPSubnet are arrays, and only the first entry is kept. A null
-                // array here would throw.
-                var ipAddress = ((string[])ipAddressProp.Value).FirstOrDefault();
-                var subnet = ((string[])subnetProp.Value).FirstOrDefault();
+                // array, as an adapter with no link reports, leaves both null.
+                var ipAddress = ((string[]?)ipAddressProp.Value)?.FirstOrDefault();
+                var subnet = ((string[]?)subnetProp.Value)?.FirstOrDefault();
 
                 var adapter = new EthernetAdapter(location, (string)adapterNameProp.Value, interfaceIndex, macAddress, pnpDeviceId, ipAddress, subnet);
                 // Add throws if two devices report the same interface index.
@@ -167,17 +167,24 @@ public class EthernetAdapterLocator
                         WindowStyle = ProcessWindowStyle.Hidden
                     });
                     if (process == null) throw new NetworkDeviceCleanupException(-1, "Failed to start cleanup process");
+                    // Both pipes are read while the tool runs, so its output never fills them.
+                    process.BeginOutputReadLine();
+                    var error = process.StandardError.ReadToEndAsync();
                     process.WaitForExit();
                     if (process.ExitCode != 0)
                     {
-                        var error = process.StandardError.ReadToEnd();
-                        throw new NetworkDeviceCleanupException(process.ExitCode, error);
+                        throw new NetworkDeviceCleanupException(process.ExitCode, error.Result);
                     }
                 }
             }
 
-            var powershell = CreatePowershellInstance();
+            using var powershell = CreatePowershellInstance();
             if (powershell == null) return false;
+            // Closing standard input on the way out ends PowerShell even when configuring throws.
+            using var input = powershell.StandardInput;
+            // Standard output is read and dropped as it comes, so the objects the commands print
+            // never fill its pipe.
+            powershell.BeginOutputReadLine();
 
             // Only adapters with both a location and a type are touched. All others keep their
             // current settings.
@@ -297,7 +304,7 @@ public class EthernetAdapterLocator
 
         if (!NetworkKeyExists())
         {
-            Registry.LocalMachine.CreateSubKey(SubKeyPath);
+            Registry.LocalMachine.CreateSubKey(SubKeyPath).Dispose();
         }
 
         SaveNetworkAdapterID(adapter);
@@ -306,7 +313,7 @@ public class EthernetAdapterLocator
 
     private static bool SaveNetworkAdapterID(EthernetAdapter adapter)
     {
-        var key = Registry.LocalMachine.OpenSubKey(SubKeyPath, true);
+        using var key = Registry.LocalMachine.OpenSubKey(SubKeyPath, true);
         if (key == null) return false;
         var cardType = adapter.Type switch
         {
@@ -322,7 +329,8 @@ public class EthernetAdapterLocator
 
     private static bool NetworkKeyExists()
     {
-        return Registry.LocalMachine.OpenSubKey(SubKeyPath) != null;
+        using var key = Registry.LocalMachine.OpenSubKey(SubKeyPath);
+        return key != null;
     }
 
     private static SwitcherCardType? NetworkAdapterToSwitcherCard(NetworkAdapterType type)

@@ -169,10 +169,13 @@ public class SerialDeviceChecker
                     WindowStyle = ProcessWindowStyle.Hidden
                 });
                 if (process == null) throw new SerialDeviceCleanupException(-1, "Failed to start cleanup process");
+                // Both pipes are read while the tool runs, so its output never fills them.
+                process.BeginOutputReadLine();
+                var error = process.StandardError.ReadToEndAsync();
                 process.WaitForExit();
                 if (process.ExitCode != 0)
                 {
-                    throw new SerialDeviceCleanupException(process.ExitCode, process.StandardError.ReadToEnd());
+                    throw new SerialDeviceCleanupException(process.ExitCode, error.Result);
                 }
             }
 

@@ -41,6 +41,9 @@ public class StingrayDeviceManager : IStingrayDeviceModel
 
     private void ScanDevices(bool enableFullScan)
     {
+        // Adapters left unpaired by an earlier scan no longer count.
+        _badAdapters.Clear();
+
         // Both scans must finish before pairing, since pairing matches adapters against the serial
         // devices found.
         Task.WaitAll(
@@ -131,9 +134,9 @@ public class StingrayDeviceManager : IStingrayDeviceModel
             if (presentCards.Length >= _expectedSwitcherCards && missingCardTypes.Any()
                 && presentCards.All(card => card.SwitcherType == presentCards.First().SwitcherType))
             {
-                // The card on the hub expected for its type is taken as the correctly cabled one;
-                // the other is the duplicate.
-                var oldCard = presentCards.First(card =>
+                // The card on the hub expected for its type is taken as the correctly cabled one,
+                // if there is one; the other is the duplicate.
+                var oldCard = presentCards.FirstOrDefault(card =>
                 {
                     return card.UsbDeviceLocation!.Hub == SerialDeviceChecker.ExpectedCardHubLocation[card.SwitcherType];
                 });

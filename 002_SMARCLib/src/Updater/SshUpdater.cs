@@ -83,10 +83,11 @@ public class SshUpdater : IUpdater
             try
             {
                 // Only the part before the first hyphen is parsed, so "1.4.2-r0" gives 1.4.2. A
-                // version with no dot, or a non-numeric part, throws and falls back to 0.0.
+                // version with no dot, a non-numeric part or a number too large throws and falls
+                // back to 0.0.
                 app.Available = new Version(ipk.Version.Split('-')[0]);
             }
-            catch (ArgumentException)
+            catch (Exception e) when (e is ArgumentException or FormatException or OverflowException)
             {
                 app.Available = new Version(0, 0);
             }
@@ -192,8 +193,8 @@ public class SshUpdater : IUpdater
     {
         try
         {
-            // Every call creates a new client. The previous one is neither disconnected nor
-            // disposed, and its error handler stays attached.
+            // Every call creates a new client; the previous one is disconnected and disposed first.
+            _client?.Dispose();
             _client = new SshClient(_connectionInfo)
             {
                 KeepAliveInterval = TimeSpan.FromSeconds(5)
@@ -273,11 +274,11 @@ public class SshUpdater : IUpdater
 
         // Group 1 takes the leading numeric part ("2.1.0-r3" gives 2.1.0). Group 2 catches a
         // version that does not start with a number, which is reported as 0.0 so the package still
-        // counts as installed.
+        // counts as installed; so is a numeric part with no dot, or a number too large.
         var match = _versionRx.Match(versionCommand.Result);
         if (match.Groups[1].Success)
         {
-            return new Version(match.Groups[1].Value);
+            return Version.TryParse(match.Groups[1].Value, out var version) ? version : new Version(0, 0);
         }
             
         return match.Groups[2].Success ? new Version(0, 0) : null;
@@ -407,8 +408,11 @@ public class SshUpdater : IUpdater
     /// <returns></returns>
     public async Task<bool> UpdateApplication(SMARCApplication[] apps, IProgress<IUpdateProgress>? reporter = null)
     {
-        // First, upload all apps
-        await Task.WhenAll(apps.Select(application => UploadIPK(GetIPKForApp(application)!, reporter)));
+        // First, upload all apps; a failed upload stops the update before anything is installed
+        if (!(await Task.WhenAll(apps.Select(application => UploadIPK(GetIPKForApp(application)!, reporter)))).All(uploaded => uploaded))
+        {
+            return false;
+        }
 
         // Then install them all
         var names = apps.Select(app => app.Name);
@@ -533,7 +537,7 @@ public class SshUpdater : IUpdater
             {
                 // A separate SCP connection is opened for each upload, so several uploads can run
                 // in parallel.
-                var client = new ScpClient(_connectionInfo);
+                using var client = new ScpClient(_connectionInfo);
                 client.Connect();
                 if (reporter != null)
                 {
@@ -552,7 +556,7 @@ public class SshUpdater : IUpdater
                     };
                 }
 
-                var stream = _repository.GetIPKFile(ipk);
+                using var stream = _repository.GetIPKFile(ipk);
                 // The file is overwritten at the fixed /tmp path that InstallIPK expects.
                 client.Upload(stream, @"/tmp/" + ipk.Name + @".ipk");
 

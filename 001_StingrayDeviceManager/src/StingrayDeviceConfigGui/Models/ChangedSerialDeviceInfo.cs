@@ -61,20 +61,17 @@ public record ChangedSerialDeviceInfo(string Name, ISerialDeviceConfiguration Pr
 			{
 				if (previousAsEngine.Slot != currentAsEngine.Slot)
 				{
-					if (currentAsEngine.Slot is not null)
+					if (ret.Length > 0)
 					{
-						if (ret.Length > 0)
-						{
-							ret.Append(", ");
-						}
-						if (currentAsEngine.Slot is null)
-						{
-							ret.Append("No Slot");
-						}
-						else
-						{
-							ret.Append($"Slot {currentAsEngine.Slot}");
-						}
+						ret.Append(", ");
+					}
+					if (currentAsEngine.Slot is null)
+					{
+						ret.Append("No Slot");
+					}
+					else
+					{
+						ret.Append($"Slot {currentAsEngine.Slot}");
 					}
 				}
 			}

@@ -96,6 +96,11 @@ namespace StingrayDeviceConfigGui.ViewModels
                 ConsoleFolderLogger.Log($"Setup error detected: {ex.Title}", "Setup");
                 ConsoleFolderLogger.Log($"Error details: {ex.Message}", "Setup");
             }
+            finally
+            {
+                // Any other exception still ends the configuration, so the buttons come back.
+                ConfigurationInProgress = false;
+            }
         }
 
         public async Task Scan()

@@ -132,11 +132,15 @@ namespace StingrayDeviceConfigGui.Views
             }
             else
             {
-                // No engine slot was found, so both slots are marked red.
+                // No engine slot was found, so both slots are marked red, with no COM port.
                 this._engineA._audioEngineBorder.BorderBrush = Brushes.Red;
                 _engineABorder.BorderBrush = Brushes.Red;
                 this._engineB._audioEngineBorder.BorderBrush = Brushes.Red;
                 _engineBBorder.BorderBrush = Brushes.Red;
+                _engineA.ComPort = "n/a";
+                _engineB.ComPort = "n/a";
+                ChangeOpacity(_engineA, 1);
+                ChangeOpacity(_engineB, 1);
             }
             ChangeSwitcherCard(_zynqSwitcher, this.model.ZynqSwitcherCard);
             ChangeSwitcherCard(_smarcSwitcher, this.model.SmarcSwitcherCard);
@@ -177,10 +181,10 @@ namespace StingrayDeviceConfigGui.Views
                 borderElement.BorderBrush = Brushes.Green;
             }
 
-            // Only the first double-connection issue is used. It overrides the port colour and
-            // shows the correct card's port and COM port, then marks the double-connected port
-            // red.
-            var doubleConnect = card is not null ? this.model.Issues.OfType<SwitcherCardDoubleConnectionException>().FirstOrDefault() : null;
+            // Only the first double-connection issue of this card's type is used. It overrides the
+            // port colour and shows the correct card's port and COM port, then marks the
+            // double-connected port red.
+            var doubleConnect = card is not null ? this.model.Issues.OfType<SwitcherCardDoubleConnectionException>().FirstOrDefault(ex => ex.DoubleConnectedCard.SwitcherType == card.SwitcherType) : null;
             if (doubleConnect is not null)
             {
                 // Location value 0 selects port A and any other value selects port B.
