@@ -61,13 +61,13 @@ public class NetworkAdapterNotFoundException : StingrayHardwareException
 
         // Zynq maps to connection 5 and SMARC to 6; any other card type throws here, while the
         // exception itself is being built.
-        var m = missingEthernetCards[0] switch
+        var connection = missingEthernetCards[0] switch
         {
             SwitcherCardType.ZYNQ => 5,
             SwitcherCardType.SMARC => 6,
             _ => throw new NotImplementedException()
         };
 
-        return $"Disconnect and reconnect USB connection {m} on the engine";
+        return $"Disconnect and reconnect USB connection {connection} on the engine";
     }
 }

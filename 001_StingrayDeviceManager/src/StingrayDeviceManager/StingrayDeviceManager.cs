@@ -104,9 +104,9 @@ public class StingrayDeviceManager : IStingrayDeviceModel
     /// </summary>
     private EthernetAdapter PairAdapterToSwitcher(EthernetAdapter adapter)
     {
-        var sC = _serialChecker.SerialDevices.FirstOrDefault(device => device is SwitcherCard && device.UsbDeviceLocation is not null && PartOfSameHub(device, adapter)) as SwitcherCard;
-        var location = sC?.Location;
-        var type = GetNetworkAdapterTypeForSerialDevice(sC);
+        var switcherCard = _serialChecker.SerialDevices.FirstOrDefault(device => device is SwitcherCard && device.UsbDeviceLocation is not null && PartOfSameHub(device, adapter)) as SwitcherCard;
+        var location = switcherCard?.Location;
+        var type = GetNetworkAdapterTypeForSerialDevice(switcherCard);
         if (!location.HasValue || !type.HasValue)
         {
             _badAdapters.Add(adapter);
@@ -136,7 +136,7 @@ public class StingrayDeviceManager : IStingrayDeviceModel
             {
                 // The card on the hub expected for its type is taken as the correctly cabled one,
                 // if there is one; the other is the duplicate.
-                var oldCard = presentCards.FirstOrDefault(card =>
+                var correctCard = presentCards.FirstOrDefault(card =>
                 {
                     return card.UsbDeviceLocation!.Hub == SerialDeviceChecker.ExpectedCardHubLocation[card.SwitcherType];
                 });
@@ -144,7 +144,7 @@ public class StingrayDeviceManager : IStingrayDeviceModel
                 {
                     return card.UsbDeviceLocation!.Hub != SerialDeviceChecker.ExpectedCardHubLocation[card.SwitcherType];
                 });
-                throw new SwitcherCardDoubleConnectionException(doubleCard, missingCardTypes.First(), oldCard,
+                throw new SwitcherCardDoubleConnectionException(doubleCard, missingCardTypes.First(), correctCard,
                     $"Both A and B ports are connected from the {doubleCard.SwitcherType} to the PC!\n" +
                     $"Try moving the USB cable currently at {doubleCard.SwitcherType} {doubleCard.Location} to {missingCardTypes.First()} {doubleCard.Location}");
             }
@@ -196,11 +196,11 @@ public class StingrayDeviceManager : IStingrayDeviceModel
             throw new NetworkAdapterNotFoundException(message: "Detected adapters: " + string.Join('\n', Adapters));
 
         // Lists the switcher cards that have no adapter of their matching network type.
-        var unconnectedAdapters = _serialChecker.SerialDevices.OfType<SwitcherCard>().ToArray().Where(
+        var unconnectedCards = _serialChecker.SerialDevices.OfType<SwitcherCard>().Where(
             card => !_ethernetLocator.Adapters.Any(adapter => adapter.Type is not null && adapter.Type == GetNetworkAdapterTypeForSerialDevice(card))).ToArray();
         
-        if (unconnectedAdapters.Any())
-            throw new NetworkAdapterNotFoundException(unconnectedAdapters.Select(card => card.SwitcherType).ToArray(),
+        if (unconnectedCards.Any())
+            throw new NetworkAdapterNotFoundException(unconnectedCards.Select(card => card.SwitcherType).ToArray(),
                 "Detected adapters: " + string.Join('\n', Adapters));
     }
 
