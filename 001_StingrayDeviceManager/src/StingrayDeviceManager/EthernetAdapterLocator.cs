@@ -27,7 +27,7 @@ public class EthernetAdapterLocator
                                            "    $Interface{0} | Remove-NetRoute -AddressFamily IPv4 -Confirm:$false\r\n" +
                                            "}}";
     private const int PrefixLength = 24;
-    private const string SubKeyPath = "SOFTWARE\\ZenbeNia\\Stingray\\Switcher";
+    private const string SubKeyPath = Constants.SwitcherRegistryKeyPath;
     private readonly Dictionary<uint, EthernetAdapter> adapters = new();
 
     /// <summary>
@@ -153,28 +153,25 @@ public class EthernetAdapterLocator
             adapters ??= Adapters;
             if (removeAbsentDevices)
             {
-                if (removeAbsentDevices)
+                // Runs the external cleanup tool for "Net" devices before configuring. A
+                // failure to start or a nonzero exit aborts configuration.
+                var process = Process.Start(new ProcessStartInfo
                 {
-                    // Runs the external cleanup tool for "Net" devices before configuring. A
-                    // failure to start or a nonzero exit aborts configuration.
-                    var process = Process.Start(new ProcessStartInfo
-                    {
-                        FileName = Constants.DeviceCleanupLocation,
-                        Arguments = "Net",
-                        CreateNoWindow = true,
-                        RedirectStandardOutput = true,
-                        RedirectStandardError = true,
-                        WindowStyle = ProcessWindowStyle.Hidden
-                    });
-                    if (process == null) throw new NetworkDeviceCleanupException(-1, "Failed to start cleanup process");
-                    // Both pipes are read while the tool runs, so its output never fills them.
-                    process.BeginOutputReadLine();
-                    var error = process.StandardError.ReadToEndAsync();
-                    process.WaitForExit();
-                    if (process.ExitCode != 0)
-                    {
-                        throw new NetworkDeviceCleanupException(process.ExitCode, error.Result);
-                    }
+                    FileName = Constants.DeviceCleanupLocation,
+                    Arguments = "Net",
+                    CreateNoWindow = true,
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true,
+                    WindowStyle = ProcessWindowStyle.Hidden
+                });
+                if (process == null) throw new NetworkDeviceCleanupException(-1, "Failed to start cleanup process");
+                // Both pipes are read while the tool runs, so its output never fills them.
+                process.BeginOutputReadLine();
+                var error = process.StandardError.ReadToEndAsync();
+                process.WaitForExit();
+                if (process.ExitCode != 0)
+                {
+                    throw new NetworkDeviceCleanupException(process.ExitCode, error.Result);
                 }
             }
 
@@ -275,8 +272,8 @@ public class EthernetAdapterLocator
         };
         var macAddress = adapter.Type switch
         {
-            NetworkAdapterType.ZYNQ => adapter.Location == SwitcherCardLocation.A ? "00-04-C4-31-2C-9C" : "00-04-C4-31-2C-9E",
-            NetworkAdapterType.SMARC => adapter.Location == SwitcherCardLocation.A ? "00-04-C4-31-2C-9D" : "00-04-C4-31-2C-9F",
+            NetworkAdapterType.ZYNQ => adapter.Location == SwitcherCardLocation.A ? Constants.ZynqAMacAddress : Constants.ZynqBMacAddress,
+            NetworkAdapterType.SMARC => adapter.Location == SwitcherCardLocation.A ? Constants.SmarcAMacAddress : Constants.SmarcBMacAddress,
             _ => null
         };
 
@@ -347,8 +344,8 @@ public class EthernetAdapterLocator
     {
         return adapter.Type switch
         {
-            NetworkAdapterType.ZYNQ => adapter.Location == SwitcherCardLocation.A ? "00-04-C4-31-2C-9C" : "00-04-C4-31-2C-9E",
-            NetworkAdapterType.SMARC => adapter.Location == SwitcherCardLocation.A ? "00-04-C4-31-2C-9D" : "00-04-C4-31-2C-9F",
+            NetworkAdapterType.ZYNQ => adapter.Location == SwitcherCardLocation.A ? Constants.ZynqAMacAddress : Constants.ZynqBMacAddress,
+            NetworkAdapterType.SMARC => adapter.Location == SwitcherCardLocation.A ? Constants.SmarcAMacAddress : Constants.SmarcBMacAddress,
             _ => null
         };
     }
