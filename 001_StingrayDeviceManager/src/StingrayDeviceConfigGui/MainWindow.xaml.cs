@@ -104,9 +104,9 @@ namespace StingrayDeviceConfigGui
         private void UnlockButton_Click(object sender, RoutedEventArgs e)
         {
             // If unlocking fails the tool exits with code 1 and never restarts the console.
-            bool UnlockResult = WriteFilter.DisableUWF();
+            bool unlockResult = WriteFilter.DisableUWF();
 
-            if (UnlockResult == false)
+            if (unlockResult == false)
             {
                 MessageBox.Show("Failed to unlock console - the setup utility will now close.\nPlease try unlocking from Quantum Home and try again", "Failed to unlock console", MessageBoxButton.OK, MessageBoxImage.Error);
                 Environment.Exit(0x01);
@@ -115,7 +115,7 @@ namespace StingrayDeviceConfigGui
             // Called before the restart starts; -f forces programs closed and -t 00 restarts with
             // no delay.
             ShutdownManager.SuppressShutdownMessage();
-            var RestartResult = Process.Start(new ProcessStartInfo()
+            var restartResult = Process.Start(new ProcessStartInfo()
             {
                 CreateNoWindow = true,
                 WindowStyle = ProcessWindowStyle.Hidden,
@@ -124,7 +124,7 @@ namespace StingrayDeviceConfigGui
             });
 
             // A null process means shutdown.exe was not started, so the console is not restarting.
-            if (RestartResult is null)
+            if (restartResult is null)
             {
                 MessageBox.Show("Failed to restart console - the setup utility will now close.\nPlease try restarting from Quantum Home and try again", "Failed to restart console", MessageBoxButton.OK, MessageBoxImage.Error);
                 Environment.Exit(0x01);

@@ -192,7 +192,7 @@ namespace StingrayDeviceConfigGui.ViewModels
                 // noted that the switcher's firmware has a custom MAC address, and configured it appropriately,
                 // and now we're also picking up that its network adapter has been changed as well.
                 bool deviceAlreadyPresent = ChangedDevices.OfType<ChangedSerialDeviceInfo>().Any(d =>
-                    d.Current is SwitcherCardConfiguration swsc && swsc.SwitcherType == ConversionUtils.GetSwitcherCardTypeFromAdapter(device));
+                    d.Current is SwitcherCardConfiguration switcherConfiguration && switcherConfiguration.SwitcherType == ConversionUtils.GetSwitcherCardTypeFromAdapter(device));
 
                 // An adapter is listed only when its type has a name, its MAC and IP both resolve,
                 // and no serial entry exists for the same switcher type.

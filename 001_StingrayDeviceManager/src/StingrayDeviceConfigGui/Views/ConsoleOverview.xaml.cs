@@ -23,7 +23,6 @@ namespace StingrayDeviceConfigGui.Views
         public static readonly DependencyProperty ShowComPortsProperty = DependencyProperty
             .Register(nameof(ShowComPorts), typeof(bool), typeof(ConsoleOverview), new PropertyMetadata(false, OnShowComPorts));
         public bool ShowComPorts { get => (bool)GetValue(ShowComPortsProperty); set => SetValue(ShowComPortsProperty, value); }
-        // static method
         private static void OnShowComPorts(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var instance = d as ConsoleOverview;
@@ -187,8 +186,8 @@ namespace StingrayDeviceConfigGui.Views
             var doubleConnect = card is not null ? this.model.Issues.OfType<SwitcherCardDoubleConnectionException>().FirstOrDefault(ex => ex.DoubleConnectedCard.SwitcherType == card.SwitcherType) : null;
             if (doubleConnect is not null)
             {
-                // Location value 0 selects port A and any other value selects port B.
-                var borderToChange = (int)doubleConnect.DoubleConnectedCard.Location == 0 ? element._borderA : element._borderB;
+                // Location A selects port A and any other value selects port B.
+                var borderToChange = doubleConnect.DoubleConnectedCard.Location == SwitcherCardLocation.A ? element._borderA : element._borderB;
                 element.PortBrush = Brushes.Green;
                 element.Port = doubleConnect.CorrectCard?.Location;
                 element.ComPort = doubleConnect.CorrectCard?.ComPort ?? "n/a";
@@ -382,7 +381,6 @@ namespace StingrayDeviceConfigGui.Views
             bool usbMismatch = model.IssuesPresent && model.Issues.OfType<SwitcherCardIncorrectUsbPortException>().Any();
             if (this.model.SmarcSwitcherCard is not null)
             {
-                engineSlot = this.model.EngineSlot!.Value;
                 var directLine = GetDirectLineBetween(engineSlot, this.model.SmarcSwitcherCard);
                 var strokeThickness = 2;
                 // Links stay grey while a scan is running, and turn green only once it has
@@ -402,7 +400,6 @@ namespace StingrayDeviceConfigGui.Views
             }
             if (this.model.ZynqSwitcherCard is not null)
             {
-                engineSlot = this.model.EngineSlot!.Value;
                 var directLine = GetDirectLineBetween(engineSlot, this.model.ZynqSwitcherCard);
                 var strokeThickness = 2;
                 var stroke = usbMismatch ? ZynqBrush : (model.ScanInProgress ? Brushes.Gray : Brushes.Green);

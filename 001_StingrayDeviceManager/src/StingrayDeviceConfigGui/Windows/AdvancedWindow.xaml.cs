@@ -100,9 +100,9 @@ namespace StingrayDeviceConfigGui.Windows
         private void UnlockButton_Click(object sender, RoutedEventArgs e)
         {
             // A failed unlock exits with code 1 before any restart is tried.
-            bool UnlockResult = WriteFilter.DisableUWF();
+            bool unlockResult = WriteFilter.DisableUWF();
 
-            if (UnlockResult == false)
+            if (unlockResult == false)
             {
                 MessageBox.Show("Failed to unlock console - the setup utility will now close.\nPlease try unlocking from Quantum Home and try again", "Failed to unlock console", MessageBoxButton.OK, MessageBoxImage.Error);
                 Environment.Exit(0x01);
@@ -111,7 +111,7 @@ namespace StingrayDeviceConfigGui.Windows
 
             // Suppressed before the forced, zero-delay restart below.
             ShutdownManager.SuppressShutdownMessage();
-            var RestartResult = Process.Start(new ProcessStartInfo()
+            var restartResult = Process.Start(new ProcessStartInfo()
                 {
                     CreateNoWindow = true,
                     WindowStyle = ProcessWindowStyle.Hidden,
@@ -119,7 +119,7 @@ namespace StingrayDeviceConfigGui.Windows
                     Arguments = "-r -f -t 00"
                 });
             // Null means the restart command was not launched.
-            if (RestartResult is null)
+            if (restartResult is null)
             {
                 MessageBox.Show("Failed to restart console - the setup utility will now close.\nPlease try restarting from Quantum Home and try again", "Failed to restart console", MessageBoxButton.OK, MessageBoxImage.Error);
                 Environment.Exit(0x01);
