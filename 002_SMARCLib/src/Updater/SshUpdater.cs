@@ -46,8 +46,8 @@ public class SshUpdater : IUpdater
     /// <param name="surface">Surface location</param>
     public SshUpdater(EngineLocation slot, SurfaceLocation surface)
     {
-        var (port1, port2) = SurfaceAddress.GetIpAddressForSurface(surface);
-        var ip = slot == EngineLocation.A ? port1 : port2;
+        var (slotA, slotB) = SurfaceAddress.GetIpAddressForSurface(surface);
+        var ip = slot == EngineLocation.A ? slotA : slotB;
 
         // Logs in as root with "none" authentication, so no password or key is ever sent.
         _connectionInfo = new ConnectionInfo(ip.ToString(), @"root", new NoneAuthenticationMethod(@"root"));
@@ -541,7 +541,6 @@ public class SshUpdater : IUpdater
                 client.Connect();
                 if (reporter != null)
                 {
-                    lastProgress = new UploadingProgress(ipk.Name, destination);
                     client.Uploading += (_, args) =>
                     {
                         // Progress is reported as a whole percentage, and only when it changes, so
@@ -558,12 +557,9 @@ public class SshUpdater : IUpdater
 
                 using var stream = _repository.GetIPKFile(ipk);
                 // The file is overwritten at the fixed /tmp path that InstallIPK expects.
-                client.Upload(stream, @"/tmp/" + ipk.Name + @".ipk");
+                client.Upload(stream, destination);
 
-                stream.Seek(0, SeekOrigin.Begin);
-                stream.Close();
                 client.Disconnect();
-                client.Dispose();
 
                 return true;
             }
