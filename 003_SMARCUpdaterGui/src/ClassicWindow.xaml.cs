@@ -59,14 +59,14 @@ namespace SMARCUpdaterGui
             // Attempt to connect to each SMARC Surface
             InitializeComponent();
 
-            var LeftSurface = new SMARCInfo(new SshUpdater(currentLocation, SurfaceLocation.Left, repo), this) { DeviceName = "Left Surface" };
-            UpdatePanel.Children.Add(LeftSurface);
+            var leftSurface = new SMARCInfo(new SshUpdater(currentLocation, SurfaceLocation.Left, repo), this) { DeviceName = "Left Surface" };
+            UpdatePanel.Children.Add(leftSurface);
 
-            var CentreSurface = new SMARCInfo(new SshUpdater(currentLocation, SurfaceLocation.Centre, repo), this) { DeviceName = "Centre Surface" };
-            UpdatePanel.Children.Add(CentreSurface);
+            var centreSurface = new SMARCInfo(new SshUpdater(currentLocation, SurfaceLocation.Centre, repo), this) { DeviceName = "Centre Surface" };
+            UpdatePanel.Children.Add(centreSurface);
 
-            var RightSurface = new SMARCInfo(new SshUpdater(currentLocation, SurfaceLocation.Right, repo), this) { DeviceName = "Right Surface" };
-            UpdatePanel.Children.Add(RightSurface);
+            var rightSurface = new SMARCInfo(new SshUpdater(currentLocation, SurfaceLocation.Right, repo), this) { DeviceName = "Right Surface" };
+            UpdatePanel.Children.Add(rightSurface);
         }
 
         private async void UpdateAllButton_Click(object sender, RoutedEventArgs e)

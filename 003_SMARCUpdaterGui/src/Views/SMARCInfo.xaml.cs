@@ -23,9 +23,9 @@ public partial class SMARCInfo : UserControl
 
     public static readonly DependencyProperty DeviceNameProperty =
         DependencyProperty.Register("DeviceName", typeof(string), typeof(SMARCInfo),
-            new FrameworkPropertyMetadata(new PropertyChangedCallback(PropertyChangedCallback)));
+            new FrameworkPropertyMetadata(OnDeviceNameChangedCallback));
 
-    private static void PropertyChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
+    private static void OnDeviceNameChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
         if (d is not SMARCInfo control)
             return;
