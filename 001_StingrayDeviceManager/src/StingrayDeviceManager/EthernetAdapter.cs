@@ -28,7 +28,7 @@ public record class EthernetAdapter(
     /// User-readable Adapter name, based on the physical location of the device, or its order on the USB bus.
     /// </summary>
     public string AdapterName => Location.HasValue && Type.HasValue ?
-            $"{Type} {Location}".Trim().ToString()
+            $"{Type} {Location}".Trim()
             : $"Temp{InterfaceIndex}";
 
     /// <summary>
