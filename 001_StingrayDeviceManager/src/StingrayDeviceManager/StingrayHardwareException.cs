@@ -151,7 +151,6 @@ public class SwitcherCardNotFoundException : StingrayHardwareException
         return "Both switcher cards are not detected";
     }
 
-    // customer message
     private static string CreateCustomerMessage(List<SwitcherCardType> missingCards)
     {
         if (missingCards.Count > 1) return "Please check and reconnect USB cables 5 and 6 at the back of the engine";
